@@ -1,0 +1,118 @@
+namespace GalroRa.Application.Navigation;
+
+/// <summary>
+/// Static catalog of every planned or demo screen, grouped by tier in the order C, L1, L2, L3, L4,
+/// then IND. Within a tier the codes run sequentially from 01. Each code is the tier prefix, a dash
+/// and a two-digit number. A new entry should keep that pattern and take the next free number in
+/// its tier.
+/// </summary>
+internal static class ScreenCatalogData
+{
+    /// <summary>
+    /// Positional arguments are code, title, artifact kind, tier, target trades, delivery slice,
+    /// implementation status and a final flag. Target trades is null for every non-IND entry and
+    /// set for every IND entry, so code reading it must handle null. The delivery slice is free
+    /// text ("VS-03/06", "Post-MVP / verify", "Deferred/permission review") rather than a single
+    /// slice id, so it cannot be parsed as one. Several titles appear twice: once under L3 or L4
+    /// and again under IND with a target trade. Examples are Expiry Date Tracking, Wastage,
+    /// Subscription, Serial Number, Barcode Printer, Product Bundle and Customer Survey. Only the
+    /// code is distinct across entries, so lookups must key on code, not title. Only C-02, C-09,
+    /// C-10, L3-12 and L4-03 set the final flag to true.
+    /// </summary>
+    internal static readonly IReadOnlyList<ScreenDefinition> Entries =
+    [
+        new("C-01", "Splash / Loading Screen", ScreenArtifact.Splash, "C", null, "VS-00", ScreenImplementation.Planned, false),
+        new("C-02", "Auth View", ScreenArtifact.Page, "C", null, "VS-01", ScreenImplementation.DemoOnly, true),
+        new("C-03", "Cash Desk View", ScreenArtifact.Page, "C", null, "VS-03", ScreenImplementation.DemoOnly, false),
+        new("C-04", "Checkout & Payment Screen", ScreenArtifact.Page, "C", null, "VS-03", ScreenImplementation.DemoOnly, false),
+        new("C-05", "Receipt / Transaction Confirmation", ScreenArtifact.Dialog, "C", null, "VS-04", ScreenImplementation.Planned, false),
+        new("C-06", "Error / Connectivity Alert", ScreenArtifact.Panel, "C", null, "VS-04", ScreenImplementation.Planned, false),
+        new("C-07", "Quick Refund / Void (In-Session)", ScreenArtifact.Panel, "C", null, "Deferred/permission review", ScreenImplementation.Planned, false),
+        new("C-08", "Hold / Park Order", ScreenArtifact.Panel, "C", null, "VS-03", ScreenImplementation.Planned, false),
+        new("C-09", "Session Timeout / Auto-Lock", ScreenArtifact.Panel, "C", null, "VS-01", ScreenImplementation.DemoOnly, true),
+        new("C-10", "Crash Recovery / Draft Restore", ScreenArtifact.Page, "C", null, "VS-03/06", ScreenImplementation.Planned, true),
+        new("C-11", "Toast / Undo System", ScreenArtifact.Toast, "C", null, "VS-00", ScreenImplementation.DemoOnly, false),
+        new("L1-01", "Shift Open / Close", ScreenArtifact.Panel, "L1", null, "VS-07A", ScreenImplementation.Planned, false),
+        new("L1-02", "Cash Denomination Breakdown", ScreenArtifact.Panel, "L1", null, "VS-07A", ScreenImplementation.Planned, false),
+        new("L1-03", "Basic Inventory / Product Catalog", ScreenArtifact.Page, "L1", null, "VS-02", ScreenImplementation.Planned, false),
+        new("L1-04", "Expense / Petty Cash Log", ScreenArtifact.Panel, "L1", null, "VS-07A", ScreenImplementation.Planned, false),
+        new("L1-05", "Manager Override / Authorization", ScreenArtifact.Dialog, "L1", null, "VS-01", ScreenImplementation.Planned, false),
+        new("L1-06", "Onboarding / First-Run Wizard", ScreenArtifact.Page, "L1", null, "VS-01", ScreenImplementation.Planned, false),
+        new("L1-07", "Help & Keyboard Shortcuts Overlay", ScreenArtifact.Panel, "L1", null, "Existing/verify", ScreenImplementation.Planned, false),
+        new("L1-08", "Dark Mode", ScreenArtifact.Service, "L1", null, "Existing/VS-00", ScreenImplementation.DemoOnly, false),
+        new("L1-09", "Accessibility / High Contrast Mode", ScreenArtifact.Service, "L1", null, "Planned/verify", ScreenImplementation.Planned, false),
+        new("L1-10", "Multi-Language / Locale Switcher", ScreenArtifact.Service, "L1", null, "Existing/VS-00", ScreenImplementation.DemoOnly, false),
+        new("L2-01", "Dashboard / Analytics Overview", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-02", "Sales History & Refund / Returns", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-03", "Cashier Performance Screen", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-04", "User Management & Role Permissions", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-05", "Employee Time Clock / Attendance", ScreenArtifact.Panel, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-06", "Customer Management (CRM)", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-07", "Discount & Coupon Redemption", ScreenArtifact.Panel, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-08", "Price Check Screen", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-09", "Low Stock / Reorder Alerts", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-10", "Notification Center / Alerts Panel", ScreenArtifact.Panel, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-11", "Product Variant & Modifier Screen", ScreenArtifact.Panel, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-12", "Product Bundle / Kit Builder", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-13", "Printer / Receipt Template Editor", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-14", "Barcode / Label Printer Screen", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-15", "Settings & Terminal Configuration", ScreenArtifact.Page, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L2-16", "Changelog / Version Update Screen", ScreenArtifact.Panel, "L2", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-01", "Promotions & Loyalty Module", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-02", "Gift Card & Store Voucher Management", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-03", "Subscription / Layaway / Installment", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-04", "Suppliers & Purchase Order (PO)", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-05", "Stock Take & Inventory Audit", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-06", "Batch / Bulk Pricing Update", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-07", "Wastage / Spoilage Entry", ScreenArtifact.Panel, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-08", "Expiry Date Tracking & Alerts", ScreenArtifact.Panel, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-09", "End-of-Day / Closing Report (X & Z)", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-10", "Tax Configuration & Multi-Tax Zone", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-11", "Data Export / Import", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L3-12", "Backup & Restore", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, true),
+        new("L3-13", "Audit Logs & Security Ledger", ScreenArtifact.Page, "L3", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-01", "Back-Office Admin Portal", ScreenArtifact.ExternalWeb, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-02", "Multi-Warehouse Stock Control", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-03", "Offline Sync & Status Indicator", ScreenArtifact.Panel, "L4", null, "VS-05 (essential status only)", ScreenImplementation.Planned, true),
+        new("L4-04", "Network / Server Status Dashboard", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-05", "Hardware Diagnostics & Maintenance", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-06", "API / Webhook Integration Manager", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-07", "Franchise / License Management", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-08", "Serial Number / IMEI Tracking", ScreenArtifact.Panel, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-09", "Multi-Currency & Exchange Rate", ScreenArtifact.Page, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("L4-10", "Customer Facing Survey / Feedback", ScreenArtifact.Panel, "L4", null, "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-01", "Table / Seat Management", ScreenArtifact.Page, "IND", "Restaurant / Café", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-02", "Kitchen Display System (KDS)", ScreenArtifact.Page, "IND", "Restaurant / Café / Food", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-03", "Customer Display / Pole Display", ScreenArtifact.Panel, "IND", "Retail", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-04", "Expiry Date Tracking & Alerts", ScreenArtifact.Panel, "IND", "Pharmacy / Grocery / Food", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-05", "Wastage / Spoilage Entry", ScreenArtifact.Panel, "IND", "Grocery / Bakery / Pharmacy", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-06", "Subscription / Layaway / Installment", ScreenArtifact.Page, "IND", "Furniture / Electronics / Tailoring", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-07", "Serial Number / IMEI Tracking", ScreenArtifact.Panel, "IND", "Electronics", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-08", "Barcode / Label Printer Screen", ScreenArtifact.Page, "IND", "Physical Retail", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-09", "Product Bundle / Kit Builder", ScreenArtifact.Page, "IND", "Retail / Gift / F&B", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-10", "Customer Facing Survey / Feedback", ScreenArtifact.Panel, "IND", "Any customer-facing", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-11", "Multi-Store / Branch Switcher", ScreenArtifact.Popup, "IND", "Multi-Shop", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-12", "Inter-Store Stock Transfer", ScreenArtifact.Page, "IND", "Multi-Shop / Wholesale", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-13", "Startup / Trial Mode Dashboard", ScreenArtifact.Page, "IND", "Startups", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-14", "Simplified Quick-Sale Mode", ScreenArtifact.Page, "IND", "Small Shops", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-15", "Daily Summary Report (Simple)", ScreenArtifact.Page, "IND", "Small Shops / Startups", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-16", "Department / Cost Center Tracking", ScreenArtifact.Panel, "IND", "Medium Businesses", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-17", "Approval Workflow Screen", ScreenArtifact.Dialog, "IND", "Medium Businesses", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-18", "Raw Material / Bill of Materials", ScreenArtifact.Page, "IND", "Manufacturing & Wholesale", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-19", "Production / Assembly Order", ScreenArtifact.Page, "IND", "Manufacturing", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-20", "Wholesale / Tiered Pricing", ScreenArtifact.Page, "IND", "Manufacturing & Wholesale", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-21", "Minimum Order Quantity (MOQ) Enforcement", ScreenArtifact.Panel, "IND", "Wholesale", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-22", "ISBN / Book Catalog Integration", ScreenArtifact.Panel, "IND", "Bookstores", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-23", "Online Order / E-Commerce Sync", ScreenArtifact.Page, "IND", "Bookstores / E-Commerce", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-24", "Shipping & Fulfillment", ScreenArtifact.Page, "IND", "E-Commerce / Bookstores", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-25", "Consignment / Used Item Intake", ScreenArtifact.Page, "IND", "Bookstores / Niche Retail", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-26", "Appointment / Booking Screen", ScreenArtifact.Page, "IND", "Salon / Clinic / Repair", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-27", "Service Job Card / Work Order", ScreenArtifact.Page, "IND", "Repair / Auto / Workshop", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-28", "Patient / Medical Billing", ScreenArtifact.Page, "IND", "Medical Clinics", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-29", "Prescription & Dispensing Log", ScreenArtifact.Page, "IND", "Pharmacy / Medical", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-30", "Fuel Pump Controller Interface", ScreenArtifact.Page, "IND", "Fuel Stations", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-31", "Tank Level & Fuel Inventory Monitor", ScreenArtifact.Page, "IND", "Fuel Stations", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-32", "Hotel PMS Integration Screen", ScreenArtifact.Page, "IND", "Hotels", "Post-MVP / verify", ScreenImplementation.Planned, false),
+        new("IND-33", "Room Charge / Folio Posting", ScreenArtifact.Panel, "IND", "Hotels", "Post-MVP / verify", ScreenImplementation.Planned, false)
+    ];
+}
