@@ -131,6 +131,7 @@ public sealed class CashMovementRecord
     public long ChangeMinor { get; set; }
     public long NetMinor { get; set; }
     public string CurrencyCode { get; set; } = string.Empty;
+    public string Kind { get; set; } = "Finalized";
 }
 
 public sealed class InventoryMovementRecord

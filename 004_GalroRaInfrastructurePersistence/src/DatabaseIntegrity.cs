@@ -1,7 +1,3 @@
-using GalroRa.Application.Backup;
-using GalroRa.Application.Interfaces;
-using GalroRa.Domain.Entities;
-
 namespace GalroRa.Infrastructure.Persistence;
 
 public interface IStockAdjustmentAuthorizer { Task<StockAdjustmentAuthorization> AuthorizeAsync(StockAdjustmentRequest request, CancellationToken cancellationToken); }

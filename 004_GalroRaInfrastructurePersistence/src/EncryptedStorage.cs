@@ -11,17 +11,17 @@ public static class StoragePaths
 }
 public sealed class StorageProbe{public Guid Id{get;set;}public string Payload{get;set;}=string.Empty;public DateTime? RecordedAtUtc{get;set;}}
 public sealed record VerifiedBackup(string Path,string Sha256,long Length,DateTime CreatedAtUtc,string LatestMigration);
-public sealed class UnavailableBackupOperationsPolicy:GalroRa.Application.Abstractions.Operations.IBackupOperationsPolicy
+public sealed class UnavailableBackupOperationsPolicy:IBackupOperationsPolicy
 {public long RequiredFreeBytes=>throw new InvalidOperationException("Backup disk policy is unavailable.");public TimeSpan MaximumBackupAge=>throw new InvalidOperationException("Backup age policy is unavailable.");}
-public sealed class DriveFreeSpaceProbe:GalroRa.Application.Abstractions.Operations.IFreeSpaceProbe{public long AvailableBytes(string path)=>new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!).AvailableFreeSpace;}
+public sealed class DriveFreeSpaceProbe:IFreeSpaceProbe{public long AvailableBytes(string path)=>new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!).AvailableFreeSpace;}
 public sealed class VerifiedBackupCoordinator
 {
     private EncryptedDbContextFactory factory;
     private EncryptedBackupService backups;
-    private GalroRa.Application.Abstractions.Operations.IBackupOperationsPolicy policy;
-    private GalroRa.Application.Abstractions.Operations.IFreeSpaceProbe freeSpace;
+    private IBackupOperationsPolicy policy;
+    private IFreeSpaceProbe freeSpace;
 
-    public VerifiedBackupCoordinator(EncryptedDbContextFactory factory,EncryptedBackupService backups,GalroRa.Application.Abstractions.Operations.IBackupOperationsPolicy policy,GalroRa.Application.Abstractions.Operations.IFreeSpaceProbe freeSpace)
+    public VerifiedBackupCoordinator(EncryptedDbContextFactory factory,EncryptedBackupService backups,IBackupOperationsPolicy policy,IFreeSpaceProbe freeSpace)
     {
         this.factory=factory;
         this.backups=backups;

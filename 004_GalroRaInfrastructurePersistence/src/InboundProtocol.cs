@@ -8,8 +8,6 @@ public sealed record InboundMessage(Guid MessageId, Guid? OperationId, long Serv
 /// received.
 /// </summary>
 public sealed record InboundPage(Guid TenantId, Guid StoreId, Guid TerminalId, string SnapshotId, string PageKind, bool IsFirstSnapshotPage, bool IsLastSnapshotPage, string Checkpoint, IReadOnlyList<InboundMessage> Messages);
-public interface IInboundPageVerifier { Task VerifyAsync(InboundPage page, CancellationToken cancellationToken); }
-public interface IInboundMessageApplier { Task ApplyAsync(AppDbContext db, InboundMessage message, CancellationToken cancellationToken); }
 /// <summary>
 /// Rejects every page, so no inbound data is accepted until a real verifier replaces it.
 /// </summary>

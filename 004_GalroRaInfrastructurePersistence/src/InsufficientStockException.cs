@@ -2,8 +2,11 @@ namespace GalroRa.Infrastructure.Persistence;
 
 public sealed class InsufficientStockException : InvalidOperationException
 {
+    public InsufficientStockException(Guid productId)
+        : base("Stock on hand does not cover the sale.") => ProductId = productId;
+
     /// <summary>
-    /// Read-only and never assigned here, so it keeps its default empty value.
+    /// The product whose stock fell short.
     /// </summary>
     public Guid ProductId { get; }
 }

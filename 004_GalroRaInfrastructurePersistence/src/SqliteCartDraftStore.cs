@@ -76,8 +76,8 @@ public sealed class SqliteCartDraftStore : ICartDraftStore
     /// </summary>
     private static bool AllowedTransition(CartDraftStatus oldStatus, CartDraftStatus nextStatus) => oldStatus switch
     {
-        CartDraftStatus.Active => nextStatus is CartDraftStatus.Active or CartDraftStatus.PendingPayment or CartDraftStatus.Discarded,
-        CartDraftStatus.PendingPayment => nextStatus is CartDraftStatus.Active or CartDraftStatus.PendingPayment or CartDraftStatus.Discarded,
+        CartDraftStatus.Active => nextStatus is CartDraftStatus.Active or CartDraftStatus.Parked or CartDraftStatus.Discarded,
+        CartDraftStatus.Parked => nextStatus is CartDraftStatus.Active or CartDraftStatus.Parked or CartDraftStatus.Discarded,
         _ => false
     };
 

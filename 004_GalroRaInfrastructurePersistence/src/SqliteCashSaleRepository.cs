@@ -16,9 +16,9 @@ public sealed class SqliteCashSaleRepository : ICashSaleRepository
     private readonly Action? _beforeCommit;
     private readonly IStockShortfallPolicy _stockPolicy;
     private readonly IReceiptPrinterProfileProvider _printerProfiles;
-    public SqliteCashSaleRepository(EncryptedDbContextFactory factory) : this(factory, null) { }
+    public SqliteCashSaleRepository(EncryptedDbContextFactory factory) : this(factory, (Action?)null) { }
 
-    public SqliteCashSaleRepository(EncryptedDbContextFactory factory, IStockShortfallPolicy stockPolicy) : this(factory, null) =>
+    public SqliteCashSaleRepository(EncryptedDbContextFactory factory, IStockShortfallPolicy stockPolicy) : this(factory, (Action?)null) =>
         _stockPolicy = stockPolicy ?? throw new ArgumentNullException(nameof(stockPolicy));
 
     public SqliteCashSaleRepository(EncryptedDbContextFactory factory, IStockShortfallPolicy stockPolicy, IReceiptPrinterProfileProvider printerProfiles) : this(factory, stockPolicy) =>

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using GalroRa.Application.Hardware;
-using GalroRa.Domain.Entities;
 
 namespace GalroRa.Infrastructure.Persistence;
 

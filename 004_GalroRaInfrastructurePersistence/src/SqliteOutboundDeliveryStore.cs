@@ -93,7 +93,7 @@ public sealed class SqliteOutboundDeliveryStore : IOutboundDeliveryStore
                 db.RejectedSaleReviews.Add(new RejectedSaleReviewRecord { OperationId = row.OperationId, SaleId = row.SaleId, StoreId = row.StoreId, TerminalId = row.TerminalId, ReasonCode = result.ReasonCode!, RecordedAtUtc = nowUtc });
                 db.RejectedSaleReviewEvents.Add(new RejectedSaleReviewEventRecord { Id = Guid.NewGuid(), OperationId = row.OperationId, Status = "Rejected", RecordedAtUtc = nowUtc });
                 break;
-            case OutboundOutcome.RetryableFailure or OutboundOutcome.Backpressure:
+            case OutboundOutcome.Deferred or OutboundOutcome.NotSent:
                 // Only a send that is known to be in flight may go back to Pending. An
                 // OutcomeUnknown row needs Accepted or Rejected, because the server may already
                 // hold it.
@@ -134,10 +134,10 @@ public sealed class SqliteOutboundDeliveryStore : IOutboundDeliveryStore
         // An acceptance needs a server sequence of 1 or more and a receipt time.
         if (result.Outcome == OutboundOutcome.Accepted && (result.ServerSequence is null || result.ServerSequence < 1 || result.ServerReceivedAtUtc is null)) throw new InvalidDataException("Accepted result lacks authoritative evidence.");
         if (result.Outcome == OutboundOutcome.Rejected && string.IsNullOrWhiteSpace(result.ReasonCode)) throw new InvalidDataException("Rejected result lacks a reason code.");
-        if (result.Outcome == OutboundOutcome.RetryableFailure && string.IsNullOrWhiteSpace(result.ReasonCode)) throw new InvalidDataException("Deferred result lacks a reason code.");
-        // Backpressure and unknown outcomes carry no server sequence. The check below also rules
+        if (result.Outcome == OutboundOutcome.Deferred && string.IsNullOrWhiteSpace(result.ReasonCode)) throw new InvalidDataException("Deferred result lacks a reason code.");
+        // Unsent and unknown outcomes carry no server sequence. The check below also rules
         // out a receipt time for them.
-        if (result.Outcome is OutboundOutcome.Backpressure or OutboundOutcome.OutcomeUnknown && result.ServerSequence != null) throw new InvalidDataException("An unsent or unknown result cannot claim a server sequence.");
+        if (result.Outcome is OutboundOutcome.NotSent or OutboundOutcome.OutcomeUnknown && result.ServerSequence != null) throw new InvalidDataException("An unsent or unknown result cannot claim a server sequence.");
         // Sequence and time must appear together, and the time must be UTC. A reason code must be
         // at most 64 characters of A–Z, 0–9 or underscore.
         if ((result.ServerSequence is { } seq && seq < 1) || (result.ServerSequence.HasValue != result.ServerReceivedAtUtc.HasValue) || (result.ServerReceivedAtUtc is { } time && time.Kind != DateTimeKind.Utc)

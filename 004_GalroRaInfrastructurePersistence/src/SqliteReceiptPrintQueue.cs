@@ -112,12 +112,12 @@ public sealed class SqliteReceiptPrintQueue : IReceiptPrintQueue
 
         if (result.ErrorCode is { Length: > 64 })
             throw new ArgumentException("Print error code is too long.");
-        // Any outcome other than Printed or Failed becomes OutcomeUnknown, which the claim query
+        // Any outcome other than Printed or NotSent becomes OutcomeUnknown, which the claim query
         // never picks up again, so it is never retried automatically.
         record.Status = result.Outcome switch
         {
             ReceiptPrintOutcome.Printed => "Printed",
-            ReceiptPrintOutcome.Failed => "Failed",
+            ReceiptPrintOutcome.NotSent => "Failed",
             _ => "OutcomeUnknown"
         };
         record.LastErrorCode = result.ErrorCode;
@@ -125,7 +125,7 @@ public sealed class SqliteReceiptPrintQueue : IReceiptPrintQueue
             ? nowUtc
             : null;
         // Example: attempt 3 waits 15 seconds; attempt 60 and beyond wait the 300-second cap.
-        record.NextAttemptAtUtc = result.Outcome == ReceiptPrintOutcome.Failed
+        record.NextAttemptAtUtc = result.Outcome == ReceiptPrintOutcome.NotSent
             // Backoff of 5 seconds per attempt, capped at 5 minutes.
             ? nowUtc.AddSeconds(Math.Min(300, 5 * Math.Min(record.AttemptCount, 60)))
             : null;

@@ -87,10 +87,10 @@ public sealed class SqliteShiftOperations(EncryptedDbContextFactory factory,IShi
  // Expenses are stored as negative amounts, so negating the sum yields a positive total. For
  // example, events of -1000 and -2000 give 3000.
  var cash=movements.Sum(x=>x.NetMinor);var expenses=checked(-events.Sum(x=>x.AmountMinor));
- var reviews=await db.SaleReviews.AsNoTracking().CountAsync(x=>saleIds.Contains(x.SaleId)&&x.ResolvedAtUtc==null,ct);
+ var reviews=await db.RejectedSaleReviews.AsNoTracking().CountAsync(x=>saleIds.Contains(x.SaleId)&&(x.Status=="Rejected"||x.Status=="UnderReview"),ct);
  // Unknown outbound operations are counted for the whole store, not just this terminal, so any one
  // of them blocks the close.
- var unknown=await db.OutboundOperations.AsNoTracking().CountAsync(x=>x.StoreId==shift.StoreId&&x.Status=="Unknown",ct);
+ var unknown=await db.OutboundDispatches.AsNoTracking().CountAsync(x=>x.StoreId==shift.StoreId&&x.Status=="OutcomeUnknown",ct);
  // Expected drawer cash is the float plus finalized cash minus expenses. For example, a float of
  // 10000 with 25000 in cash and 3000 in expenses gives 32000.
  return new ShiftSummary(shift.Id,checked(shift.OpeningFloatMinor+cash-expenses),cash,expenses,reviews,unknown);

@@ -1,8 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using GalroRa.Application.Services;
-using GalroRa.Domain.Entities;
-using GalroRa.Domain.Enums;
-
 namespace GalroRa.Infrastructure.Persistence;
 
 /// <summary>

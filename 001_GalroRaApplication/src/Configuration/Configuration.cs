@@ -13,7 +13,11 @@ public enum ConfigurationKey
     TaxPolicy,
     Currency,
     PricingPolicy,
-    NegativeStockPolicy
+    NegativeStockPolicy,
+    ScalePolicy,
+    ReceiptTemplate,
+    FinalizeRoundingBehavior,
+    PayMethodAvailability
 }
 
 /// <summary>

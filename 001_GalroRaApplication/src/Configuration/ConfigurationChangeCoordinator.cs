@@ -25,9 +25,9 @@ public sealed class ConfigurationChangeCoordinator
         ConfigurationKey.PrinterProfile or
         ConfigurationKey.ScalePolicy or
         ConfigurationKey.ReceiptTemplate or
-        ConfigurationKey.LanguageNumberDateFormat =>
+        ConfigurationKey.Language =>
             ConfigurationChangeDisposition.DeferUntilCheckoutEnds,
-        ConfigurationKey.Tax or
+        ConfigurationKey.TaxPolicy or
         ConfigurationKey.FinalizeRoundingBehavior or
         ConfigurationKey.PayMethodAvailability =>
             ConfigurationChangeDisposition.RevalidateSaleBeforePayment,
@@ -45,12 +45,12 @@ public sealed class ConfigurationChangeCoordinator
             throw new ArgumentException("A change requires a source version.", nameof(sourceVersion));
         }
 
-        // Store-scoped keys must come from the store; every other scope is treated as
-        // terminal-owned.
+        // ControlManager keys must come from a verified policy; local keys from local
+        // preferences.
         var owner = ConfigurationResolver.OwnerOf(key) switch
         {
-            ConfigurationRegistryScope.Store => ConfigurationSource.Store,
-            _ => ConfigurationSource.Terminal
+            ConfigurationOwner.ControlManager => ConfigurationSource.VerifiedPolicy,
+            _ => ConfigurationSource.LocalPreference
         };
         if (source != owner)
         {

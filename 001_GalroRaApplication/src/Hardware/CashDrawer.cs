@@ -4,7 +4,7 @@ namespace GalroRa.Application.Hardware;
 /// OutcomeUnknown means the command may have reached the drawer, so it is neither Opened nor
 /// NotSent.
 /// </summary>
-public enum DrawerOutcome { Opened, NotSent, OutcomeUnknown }
+public enum DrawerOutcome { Opened, NotSent, OutcomeUnknown, Issued, ProtocolError }
 
 public interface IDrawerAuthorization
 {

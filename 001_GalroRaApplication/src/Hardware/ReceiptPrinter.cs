@@ -4,7 +4,7 @@ namespace GalroRa.Application.Hardware;
 /// OutcomeUnknown means the printer may or may not have printed, so a retry could duplicate a
 /// receipt.
 /// </summary>
-public enum ReceiptPrintOutcome { Printed, NotSent, OutcomeUnknown }
+public enum ReceiptPrintOutcome { Printed, NotSent, OutcomeUnknown, ProtocolError }
 
 public interface IReceiptRasterizer
 {

@@ -3,8 +3,8 @@ namespace GalroRa.Application.Navigation;
 public sealed class FirstReleaseScreenAvailability : IScreenAvailability
 {
     /// <summary>
-    /// Only Login, Register and CashWorkspace count as implemented.
+    /// Only Auth, CashDesk and Checkout count as implemented.
     /// </summary>
     public bool IsImplemented(ScreenId screen) =>
-        screen is ScreenId.Login or ScreenId.Register or ScreenId.CashWorkspace;
+        screen is ScreenId.Auth or ScreenId.CashDesk or ScreenId.Checkout;
 }

@@ -23,7 +23,7 @@ public sealed class ScreenAccessResolver
         }
         // Checks run in order and the first match decides; structural and device gates come before
         // demo and trust.
-        if (screen.Implementation == ScreenImplementation.NotImplemented)
+        if (screen.Implementation == ScreenImplementation.Planned)
         {
             return new(ScreenAccessState.Hidden, "NOT_IMPLEMENTED");
         }

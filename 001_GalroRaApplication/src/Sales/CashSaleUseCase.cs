@@ -4,6 +4,9 @@ namespace GalroRa.Application.Sales;
 
 public sealed partial class CashSaleDeniedException : InvalidOperationException
 {
+    public CashSaleDeniedException(string reasonCode)
+        : base($"Cash sale was denied: {reasonCode}.") => ReasonCode = reasonCode;
+
     public string ReasonCode { get; }
 }
 

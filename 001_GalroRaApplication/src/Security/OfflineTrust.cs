@@ -1,3 +1,4 @@
+using GalroRa.Domain;
 using GalroRa.Domain.Sales;
 
 namespace GalroRa.Application.Security;
