@@ -33,9 +33,9 @@ public sealed class TestDatabase : IDisposable
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "galrora-" + Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>Creates the encrypted file; migrate is false to leave its schema empty.</summary>
-    public static async Task<TestDatabase> CreateAsync(bool migrate = true)
+    public static async Task<TestDatabase> CreateAsync(bool migrate = true, byte[]? key = null)
     {
-        var test = new TestDatabase(NewFolder(), RandomNumberGenerator.GetBytes(32));
+        var test = new TestDatabase(NewFolder(), key ?? RandomNumberGenerator.GetBytes(32));
         test.Database.CreateNew();
         if (migrate)
         {

@@ -56,7 +56,7 @@ public sealed class Rs256PreviewPolicyVerifier : ISignedConfigurationVerifier
                 values[property.Name] = IsNull(settings, property.Name) ? null : value.ValueKind switch
                 {
                     JsonValueKind.String => value.GetString(),
-                    JsonValueKind.Number => value.TryGetInt64(out var whole) ? whole : value.GetDecimal(),
+                    JsonValueKind.Number => value.TryGetInt64(out var whole) ? (object)whole : value.GetDecimal(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     _ => throw new FormatException("Unsupported preview setting value.")
