@@ -152,13 +152,13 @@ public class SecurityTests
     public void Trust_evaluator_chooses_the_operating_mode_by_the_offline_windows()
     {
         var trust = new TrustEvaluator();
-        Assert.Equal((true, OperatingMode.Online), trust.Evaluate(Trust(), "reports.view") is var d ? (d.Allowed, d.Mode) : default);
+        Assert.Equal(new AuthorizationDecision(true, OperatingMode.Online, "ALLOWED"), trust.Evaluate(Trust(), "reports.view"));
         Assert.Equal(OperatingMode.OfflineGrace, trust.Evaluate(Trust(online: false, sinceExpiry: TimeSpan.FromHours(1)), "reports.view").Mode);
         var restricted = Trust(online: false, sinceExpiry: TimeSpan.FromHours(2.5));
-        Assert.Equal((true, OperatingMode.RestrictedCash), trust.Evaluate(restricted, "sale.create.cash") is var r ? (r.Allowed, r.Mode) : default);
+        Assert.Equal(new AuthorizationDecision(true, OperatingMode.RestrictedCash, "ALLOWED"), trust.Evaluate(restricted, "sale.create.cash"));
         Assert.Equal("RESTRICTED_OPERATION", trust.Evaluate(restricted, "reports.view").ReasonCode);
         Assert.Equal("RESTRICTED_OPERATION", trust.Evaluate(Trust(online: false, sinceExpiry: TimeSpan.FromHours(2.5), flaggedCash: false), "sale.create.cash").ReasonCode);
-        Assert.Equal((OperatingMode.HardStop, "OFFLINE_HARD_STOP"), trust.Evaluate(Trust(online: false, sinceExpiry: TimeSpan.FromHours(3)), "sale.create.cash") is var h ? (h.Mode, h.ReasonCode) : default);
+        Assert.Equal(new AuthorizationDecision(false, OperatingMode.HardStop, "OFFLINE_HARD_STOP"), trust.Evaluate(Trust(online: false, sinceExpiry: TimeSpan.FromHours(3)), "sale.create.cash"));
     }
 
     [Fact]

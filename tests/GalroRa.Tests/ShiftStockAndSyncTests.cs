@@ -206,7 +206,8 @@ public class ShiftStockAndSyncTests
         await outbound.FinishAsync(claim, new OutboundDeliveryResult(draft.RequestId, OutboundOutcome.Rejected, null, null, "TAX_RULE"), DateTime.UtcNow, default);
         var reviews = new SqliteRejectedSaleReviewStore(test.Factory, new Caller());
 
-        Assert.Equal((sale.SaleId, "Rejected"), (await reviews.PendingAsync(StoreId)) is [var pending] ? (pending.SaleId, pending.Status) : default);
+        var pending = Assert.Single(await reviews.PendingAsync(StoreId));
+        Assert.Equal((sale.SaleId, "Rejected"), (pending.SaleId, pending.Status));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
             new SqliteRejectedSaleReviewStore(test.Factory, new UnavailableRejectedSaleReviewAuthorizer()).BeginReviewAsync(draft.RequestId, EmployeeId, "Checking", DateTime.UtcNow));
         await reviews.BeginReviewAsync(draft.RequestId, EmployeeId, "Checking", DateTime.UtcNow);
@@ -296,6 +297,8 @@ public class ShiftStockAndSyncTests
         await sync.ApplyResultsAsync(TerminalId, new([Outcome(0, "Accepted"), Outcome(1, "Rejected", "SCHEMA", 8), Outcome(2, "Deferred"),
             Outcome(3, "Rejected", "OPERATION_ID_CONFLICT", null)], Evidence));
         Assert.Equal(operations[2].OperationId, Assert.Single(await sync.PendingAsync(TerminalId)).OperationId);
+        await using (var db = test.Factory.CreateDbContext())
+            Assert.Equal(["Accepted", "Rejected", "Pending", "Conflict"], operations.Select(x => db.DevelopmentSyncOutbox.Single(row => row.OperationId == x.OperationId).Status));
 
         var first = Guid.NewGuid().ToString("N");
         await sync.ApplyPageAsync(TerminalId, null, SyncPage(true, first, 1, 2));

@@ -210,7 +210,8 @@ public class StorageTests
     public async Task Recovery_assessment_requires_recovery_for_an_unmigrated_or_unreadable_store()
     {
         using var test = await CreateAsync(migrate: false);
-        Assert.Equal(("RecoveryRequired", "SCHEMA_UPDATE_REQUIRED"), await new SqliteRecoveryAssessment(test.Factory, test.Database).InspectAsync() is var a ? (a.Mode, a.ReasonCode) : default);
+        var unmigrated = await new SqliteRecoveryAssessment(test.Factory, test.Database).InspectAsync();
+        Assert.Equal(("RecoveryRequired", "SCHEMA_UPDATE_REQUIRED"), (unmigrated.Mode, unmigrated.ReasonCode));
         using var otherKey = new EncryptedDatabase(test.Database.DatabasePath, RandomNumberGenerator.GetBytes(32));
         Assert.Equal("LOCAL_STORE_UNAVAILABLE", (await new SqliteRecoveryAssessment(new EncryptedDbContextFactory(otherKey), otherKey).InspectAsync()).ReasonCode);
     }
