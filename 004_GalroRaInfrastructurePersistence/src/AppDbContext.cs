@@ -48,7 +48,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<StorageProbe>().ToTable("StorageProbes").Property(x => x.Payload).HasMaxLength(256);
+        modelBuilder.Entity<StorageProbe>().Property(x => x.Payload).HasMaxLength(256);
         modelBuilder.Entity<CashCheckoutAttemptRecord>().HasKey(x => x.RequestId);
         modelBuilder.Entity<TerminalSequenceRecord>().HasKey(x => new { x.StoreId, x.TerminalId });
         modelBuilder.Entity<StockLevelRecord>().HasKey(x => new { x.StoreId, x.ProductId });
