@@ -53,8 +53,9 @@ public sealed class Rs256PreviewPolicyVerifier : ISignedConfigurationVerifier
             foreach (var property in settings.EnumerateObject())
             {
                 var value = property.Value;
-                values[property.Name] = IsNull(settings, property.Name) ? null : value.ValueKind switch
+                values[property.Name] = value.ValueKind switch
                 {
+                    JsonValueKind.Null => null,
                     JsonValueKind.String => value.GetString(),
                     JsonValueKind.Number => value.TryGetInt64(out var whole) ? (object)whole : value.GetDecimal(),
                     JsonValueKind.True => true,
