@@ -9,7 +9,7 @@ public interface IFreeSpaceProbe
 }
 
 /// <summary>
-/// A null result means the close is allowed; a non-null string carries the refusal.
+/// A null or blank result refuses the close; a non-blank string is the approval reference.
 /// </summary>
 public interface IShiftClosePolicy { Task<string?> AuthorizeAsync(ShiftCloseContext context, CancellationToken ct); }
 

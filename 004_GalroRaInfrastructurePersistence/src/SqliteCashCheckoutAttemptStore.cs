@@ -75,7 +75,7 @@ public sealed class SqliteCashCheckoutAttemptStore : ICashCheckoutAttemptStore
         await using var db = factory.CreateDbContext();
         var records = await db.CashCheckoutAttempts.AsNoTracking()
             .Where(x => x.StoreId == storeId && x.TerminalId == terminalId && x.EmployeeId == employeeId)
-            .OrderBy(x => x.PreparedAtUtc).Take(50).ToArrayAsync(cancellationToken);
+            .OrderByDescending(x => x.PreparedAtUtc).Take(50).ToArrayAsync(cancellationToken);
         if (records.Length == 0) return Array.Empty<CashCheckoutRecovery>();
 
         var requestIds = records.Select(record => record.RequestId).ToArray();

@@ -62,9 +62,10 @@ public sealed class SqliteOutboundDeliveryStore : IOutboundDeliveryStore
             var priorPending = await db.SyncOutbox.AnyAsync(x => x.SaleId != row.SaleId && x.EntitySequence < row.LocalSequence && x.Status != "Acknowledged" && db.Sales.Any(sale => sale.Id == x.SaleId && sale.StoreId == row.StoreId && sale.TerminalId == row.TerminalId), cancellationToken);
             if (priorPending) continue;
             row.Status = "InFlight"; row.ClaimId = Guid.NewGuid(); row.ClaimedAtUtc = nowUtc; row.AttemptCount++; row.UpdatedAtUtc = nowUtc;
+            (await db.SyncOutbox.SingleAsync(x => x.OperationId == row.OperationId, cancellationToken)).Status = "InFlight";
             AddEvent(db, row.OperationId, "InFlight", null, nowUtc);
-            // At most one row is claimed per call. The claim and its InFlight event commit
-            // together.
+            // At most one row is claimed per call. The claim, its outbox status and its InFlight
+            // event commit together.
             await db.SaveChangesAsync(cancellationToken); await tx.CommitAsync(cancellationToken); return ToClaim(row);
         }
         // No row was eligible, because each one is either not due yet or blocked by an earlier

@@ -74,9 +74,8 @@ public sealed class SqliteShiftOperations(EncryptedDbContextFactory factory,IShi
  AddAudit(db,shiftId,actorId,"Closed",reference,now);await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return summary;
  }
  async Task<ShiftSummary> CalculateAsync(AppDbContext db,ShiftRecord shift,CancellationToken ct){
- // Sales are matched to the shift by store, terminal, currency and commit time at or after
- // opening.
- var sales=await db.Sales.AsNoTracking().Where(x=>x.StoreId==shift.StoreId&&x.TerminalId==shift.TerminalId&&x.CurrencyCode==shift.CurrencyCode&&x.CommittedAtUtc>=shift.OpenedAtUtc).ToArrayAsync(ct);
+ // Sales are matched to the shift by the ShiftId each sale records.
+ var sales=await db.Sales.AsNoTracking().Where(x=>x.ShiftId==shift.Id).ToArrayAsync(ct);
  var saleIds=sales.Select(x=>x.Id).ToArray();
  var movements=await db.CashMovements.AsNoTracking().Where(x=>saleIds.Contains(x.SaleId)&&x.Kind=="Finalized").ToArrayAsync(ct);
  var events=await db.ShiftCashEvents.AsNoTracking().Where(x=>x.ShiftId==shift.Id).ToArrayAsync(ct);

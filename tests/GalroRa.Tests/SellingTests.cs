@@ -179,6 +179,8 @@ public class SellingTests
         var draft = ToDraft(Quote(productId, 2), shiftId);
         var waiting = ToDraft(Quote(productId), shiftId);
 
+        // Older attempts beyond the listing's 50 must not hide the newest ones.
+        for (var i = 0; i < 50; i++) await checkout.PrepareAsync(ToDraft(Quote(productId), shiftId));
         await checkout.PrepareAsync(draft);
         await checkout.PrepareAsync(waiting);
         var sale = await checkout.CompleteAsync(draft.RequestId, StoreId, TerminalId, EmployeeId);

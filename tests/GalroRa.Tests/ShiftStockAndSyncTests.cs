@@ -15,8 +15,10 @@ public class ShiftStockAndSyncTests
     public async Task Shift_opens_takes_expenses_and_closes_with_variance()
     {
         using var test = await CreateAsync();
-        var (shiftId, _, draft, _) = await test.SaleAsync();
+        var (shiftId, productId, draft, _) = await test.SaleAsync();
         var shifts = new SqliteShiftOperations(test.Factory, new Caller(), new Caller());
+        // A sale under another shift on the same till stays out of this one.
+        await test.SellAsync(ToDraft(Quote(productId), await test.OpenShiftAsync(openingFloatMinor: 3000)));
 
         await shifts.RecordExpenseAsync(new ShiftExpenseRequest(Guid.NewGuid(), shiftId, EmployeeId, 700, "Milk"));
         var summary = await shifts.SummaryAsync(shiftId);
@@ -178,6 +180,8 @@ public class ShiftStockAndSyncTests
         var now = DateTime.UtcNow;
 
         var claim = (await outbound.ClaimNextAsync(now, default))!;
+        await using (var db = test.Factory.CreateDbContext())
+            Assert.Equal("InFlight", (await db.SyncOutbox.SingleAsync()).Status);
         await outbound.FinishAsync(claim, new OutboundDeliveryResult(source.OperationId, OutboundOutcome.Deferred, null, null, "BUSY"), now, default);
         Assert.Null(await outbound.ClaimNextAsync(now, default));
         var retry = (await outbound.ClaimNextAsync(now.AddMinutes(10), default))!;
