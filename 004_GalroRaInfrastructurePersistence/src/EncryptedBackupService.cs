@@ -73,8 +73,12 @@ public sealed class EncryptedBackupService
                 File.Delete(pending);
             }
 
-            // A WAL sidecar that still holds data throws here rather than being removed.
-            DeleteEmptySidecar(pending + "-wal");
+            // The sidecars belong to the pending file alone, so they go with it.
+            if (File.Exists(pending + "-wal"))
+            {
+                File.Delete(pending + "-wal");
+            }
+
             if (File.Exists(pending + "-shm"))
             {
                 File.Delete(pending + "-shm");
@@ -103,21 +107,6 @@ public sealed class EncryptedBackupService
         {
             throw new InvalidDataException("The backup could not be sealed as a standalone file.");
         }
-    }
-
-    private static void DeleteEmptySidecar(string path)
-    {
-        if (!File.Exists(path))
-        {
-            return;
-        }
-
-        if (new FileInfo(path).Length != 0)
-        {
-            throw new InvalidDataException("The backup has an uncheckpointed WAL sidecar.");
-        }
-
-        File.Delete(path);
     }
 
     /// <summary>

@@ -231,10 +231,11 @@ public sealed class EncryptedPreviewPolicyStore(
             x.TerminalId == scope.TerminalId && x.Cursor == cursor, ct);
         // The active cursor is never marked rejected here.
         if (existing?.IsActive == true) return;
-        if (!(await db.PreviewPolicyReceipts.AnyAsync(x =>
+        // A cursor already rejected, or stored under another scope, is left as it is.
+        if (await db.PreviewPolicyReceipts.AnyAsync(x =>
             x.TerminalId == scope.TerminalId && x.Cursor == cursor &&
-            x.State == "Rejected", ct) || existing is not { IsRejected: false } ||
-            existing.TenantId != scope.TenantId ||
+            x.State == "Rejected", ct) || existing is { IsRejected: true } ||
+            existing != null && (existing.TenantId != scope.TenantId ||
             existing.StoreId != scope.StoreId))
         {
             return;

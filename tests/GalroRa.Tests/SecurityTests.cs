@@ -103,16 +103,17 @@ public class SecurityTests
         Assert.Equal(3, await store.ActiveCursorAsync(Scope));
         await Assert.ThrowsAsync<InvalidDataException>(() => store.StageAsync(Scope, secondEnvelope, second, now));
         await store.RejectAsync(Scope, 4, now);
+        await store.RejectAsync(Scope, 2, now);
 
         var receipts = await store.PendingReceiptsAsync(Scope.TerminalId);
-        Assert.Equal(["1 Downloaded", "1 Deferred", "1 Applied", "2 Downloaded", "3 Downloaded", "3 Applied", "4 Rejected"], receipts.Select(x => $"{x.Cursor} {x.State}"));
+        Assert.Equal(["1 Downloaded", "1 Deferred", "1 Applied", "2 Downloaded", "2 Rejected", "3 Downloaded", "3 Applied", "4 Rejected"], receipts.Select(x => $"{x.Cursor} {x.State}"));
         foreach (var receipt in receipts)
         {
             await client.ReceiptAsync(new PreviewPolicyReceipt(receipt.Id, receipt.Cursor, receipt.State));
             await store.MarkReceiptSentAsync(receipt.Id, now);
         }
         Assert.Empty(await store.PendingReceiptsAsync(Scope.TerminalId));
-        Assert.Equal(7, backend.Receipts.Count);
+        Assert.Equal(8, backend.Receipts.Count);
     }
 
     [Fact]
