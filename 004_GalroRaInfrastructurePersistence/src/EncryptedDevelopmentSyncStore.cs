@@ -117,15 +117,15 @@ public sealed partial class EncryptedDevelopmentSyncStore(EncryptedDbContextFact
         await using var tx = await db.Database.BeginTransactionAsync(ct);
         // Reading progress inside the transaction ties the checkpoint compare to the write that
         // replaces it.
-        DevelopmentSyncProgressRecord? p = await db.DevelopmentSyncProgress.SingleOrDefaultAsync(x => x.TerminalId == terminalId, ct).ConfigureAwait(false);
+        DevelopmentSyncProgressRecord? progress = await db.DevelopmentSyncProgress.SingleOrDefaultAsync(x => x.TerminalId == terminalId, ct).ConfigureAwait(false);
         // Optimistic check: the caller must pass the checkpoint it last read, null when none
         // exists yet.
-        if (p?.Checkpoint != expectedCheckpoint) throw new InvalidDataException("The recovery checkpoint changed.");
+        if (progress?.Checkpoint != expectedCheckpoint) throw new InvalidDataException("The recovery checkpoint changed.");
         // With no progress only the first snapshot page is allowed; once progress exists a first
         // page is refused, since restarting goes through RebootstrapAsync.
-        if (p is null && (page.PageKind != "Snapshot" || !page.IsFirstPage) || p is not null && page.IsFirstPage)
+        if (progress is null && (page.PageKind != "Snapshot" || !page.IsFirstPage) || progress is not null && page.IsFirstPage)
             throw new InvalidDataException("Synthetic recovery must start at the first snapshot page.");
-        long last = p?.LastServerSequence ?? 0;
+        long last = progress?.LastServerSequence ?? 0;
         foreach (DevelopmentSyncFeedItem item in page.Items)
         {
             // Sequences must rise strictly across pages too, e.g. after last 40 a page starting at
@@ -140,8 +140,8 @@ public sealed partial class EncryptedDevelopmentSyncStore(EncryptedDbContextFact
         }
         // The checkpoint moves to the page's token even when the page has no items; last then
         // stays unchanged.
-        if (p is null) db.DevelopmentSyncProgress.Add(new() { TerminalId = terminalId, Checkpoint = page.Checkpoint, LastServerSequence = last });
-        else { p.Checkpoint = page.Checkpoint; p.LastServerSequence = last; }
+        if (progress is null) db.DevelopmentSyncProgress.Add(new() { TerminalId = terminalId, Checkpoint = page.Checkpoint, LastServerSequence = last });
+        else { progress.Checkpoint = page.Checkpoint; progress.LastServerSequence = last; }
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
         await tx.CommitAsync(ct).ConfigureAwait(false);
     }
@@ -195,8 +195,8 @@ public sealed partial class EncryptedDevelopmentSyncStore(EncryptedDbContextFact
     public async Task<(string? Checkpoint, long LastServerSequence)> ProgressAsync(Guid terminalId, CancellationToken ct = default)
     {
         await using var db = factory.CreateDbContext();
-        var p = await db.DevelopmentSyncProgress.AsNoTracking().SingleOrDefaultAsync(x => x.TerminalId == terminalId, ct).ConfigureAwait(false);
-        return (p?.Checkpoint, p?.LastServerSequence ?? 0);
+        var progress = await db.DevelopmentSyncProgress.AsNoTracking().SingleOrDefaultAsync(x => x.TerminalId == terminalId, ct).ConfigureAwait(false);
+        return (progress?.Checkpoint, progress?.LastServerSequence ?? 0);
     }
     /// <summary>
     /// Only a JSON object counts; arrays, strings and numbers parse but are rejected.

@@ -75,5 +75,5 @@ string target=Path.Combine(resolved,$"{kind.ToLowerInvariant()}-{nowUtc:yyyyMMdd
     /// Only file, format, access, SQLite and crypto failures count as an unusable backup; any other
     /// exception still propagates.
     /// </summary>
-    private bool VerifyRecord(DatabaseBackupRecord row) { try { var b=backups.Verify(row.PathReference,row.Sha256); return b.Length==row.Length && b.LatestMigration==row.LatestMigration; } catch(Exception e) when(e is IOException or InvalidDataException or UnauthorizedAccessException or SqliteException or CryptographicException) { return false; } }
+    private bool VerifyRecord(DatabaseBackupRecord row) { try { var verified=backups.Verify(row.PathReference,row.Sha256); return verified.Length==row.Length && verified.LatestMigration==row.LatestMigration; } catch(Exception e) when(e is IOException or InvalidDataException or UnauthorizedAccessException or SqliteException or CryptographicException) { return false; } }
 }

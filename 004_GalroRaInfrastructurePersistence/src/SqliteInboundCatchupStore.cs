@@ -73,7 +73,7 @@ public sealed class SqliteInboundCatchupStore
         await db.SaveChangesAsync(cancellationToken); await tx.CommitAsync(cancellationToken);
     }
     public async Task<(string? Checkpoint,string? State,long Sequence)> ProgressAsync(Guid tenantId,Guid storeId,Guid terminalId,CancellationToken cancellationToken=default)
-    { await using var db=this.factory.CreateDbContext(); var x=await db.InboundProgress.AsNoTracking().SingleOrDefaultAsync(p=>p.TenantId==tenantId && p.StoreId==storeId && p.TerminalId==terminalId,cancellationToken); return (x?.Checkpoint,x?.State,x?.LastServerSequence??0); }
+    { await using var db=this.factory.CreateDbContext(); var progress=await db.InboundProgress.AsNoTracking().SingleOrDefaultAsync(x=>x.TenantId==tenantId && x.StoreId==storeId && x.TerminalId==terminalId,cancellationToken); return (progress?.Checkpoint,progress?.State,progress?.LastServerSequence??0); }
     private static void Validate(InboundPage page)
     {
         // Change pages cannot carry snapshot boundary flags; at most 100 messages per page.

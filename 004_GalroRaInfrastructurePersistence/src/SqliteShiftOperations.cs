@@ -95,7 +95,7 @@ public sealed class SqliteShiftOperations(EncryptedDbContextFactory factory,IShi
  return new ShiftSummary(shift.Id,checked(shift.OpeningFloatMinor+cash-expenses),cash,expenses,reviews,unknown);
  }
  async Task<string>Grant(string action,Guid storeId,Guid actorId,long amount,CancellationToken ct)
- {var g=await _authorizer.AuthorizeAsync(action,storeId,actorId,amount,ct);if(string.IsNullOrWhiteSpace(g)||g.Length>256)throw new UnauthorizedAccessException("Verified shift operations grant is unavailable.");return g;}
+ {var grant=await _authorizer.AuthorizeAsync(action,storeId,actorId,amount,ct);if(string.IsNullOrWhiteSpace(grant)||grant.Length>256)throw new UnauthorizedAccessException("Verified shift operations grant is unavailable.");return grant;}
  static void AddAudit(AppDbContext db,Guid shiftId,Guid actorId,string type,string note,DateTime now)
  =>db.ShiftAudits.Add(new ShiftAuditRecord{Id=Guid.NewGuid(),ShiftId=shiftId,ActorId=actorId,EventType=type,Note=note,OccurredAtUtc=now});
 }

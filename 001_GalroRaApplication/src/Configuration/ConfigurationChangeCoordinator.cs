@@ -47,14 +47,14 @@ public sealed class ConfigurationChangeCoordinator
 
         // ControlManager keys must come from a verified policy; local keys from local
         // preferences.
-        var owner = ConfigurationResolver.OwnerOf(key) switch
+        var requiredSource = ConfigurationResolver.OwnerOf(key) switch
         {
             ConfigurationOwner.ControlManager => ConfigurationSource.VerifiedPolicy,
             _ => ConfigurationSource.LocalPreference
         };
-        if (source != owner)
+        if (source != requiredSource)
         {
-            throw new InvalidOperationException($"{key} requires {owner}, not {source}.");
+            throw new InvalidOperationException($"{key} requires {requiredSource}, not {source}.");
         }
 
         var disposition = Classify(key);

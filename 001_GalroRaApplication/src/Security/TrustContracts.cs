@@ -115,7 +115,7 @@ public sealed class TrustEvaluator
         => new(false, mode, reason);
 }
 
-/// <summary>Initial association no-ops keep locked contracts separate from the security adapters in Implement.</summary>
+/// <summary>No-op defaults that verify nothing until real security adapters are supplied.</summary>
 public sealed class UnavailableTrustContracts : ISignedSnapshotVerifier, ITerminalActivationClient
 {
     /// <summary>

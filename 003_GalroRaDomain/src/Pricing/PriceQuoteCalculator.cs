@@ -77,7 +77,7 @@ public static class PriceQuoteCalculator
             }
             // The fractional quantity times the unit price is rounded to whole minor units before
             // any discount is applied.
-            gross[i] = RoundMinor((decimal)l.UnitPriceMinor * l.Quantity, rules.RoundingMode);
+            gross[i] = RoundMinor(l.UnitPriceMinor * l.Quantity, rules.RoundingMode);
             if (l.LineDiscountMinor > gross[i])
             {
                 throw new ArgumentException("Line discount exceeds the price.");
@@ -101,7 +101,7 @@ public static class PriceQuoteCalculator
         {
             var l = lines[i];
             long allocated = checked(l.LineDiscountMinor + orderShares[i]);
-            long gross2 = gross[i] - allocated;
+            long discountedGross = gross[i] - allocated;
             long net,
                 discountSummary,
                 lineTax,
@@ -112,21 +112,21 @@ public static class PriceQuoteCalculator
                 discountSummary = allocated;
                 // Without tax included, tax applies to the amount after discounts, and net stays
                 // the undiscounted gross.
-                lineTax = RoundMinor((decimal)gross2 * l.TaxRate, rules.RoundingMode);
-                lineTotal = checked(gross2 + lineTax);
+                lineTax = RoundMinor(discountedGross * l.TaxRate, rules.RoundingMode);
+                lineTotal = checked(discountedGross + lineTax);
             }
             else
             {
                 // With tax included, net and discount are found by taking the tax out of the gross
                 // and discounted amounts. The discount summary is the difference between the two,
                 // so it can differ from the allocated minor units.
-                net = RoundMinor((decimal)gross[i] / (1 + l.TaxRate), rules.RoundingMode);
-                long noTax = RoundMinor((decimal)gross2 / (1 + l.TaxRate), rules.RoundingMode);
+                net = RoundMinor(gross[i] / (1 + l.TaxRate), rules.RoundingMode);
+                long noTax = RoundMinor(discountedGross / (1 + l.TaxRate), rules.RoundingMode);
                 discountSummary = net - noTax;
                 // Tax is whatever is left after the pre-tax amount is taken out, so line tax plus
                 // pre-tax equals exactly what the customer pays.
-                lineTax = gross2 - noTax;
-                lineTotal = gross2;
+                lineTax = discountedGross - noTax;
+                lineTotal = discountedGross;
             }
             priced.Add(
                 new PricedLineSnapshot(

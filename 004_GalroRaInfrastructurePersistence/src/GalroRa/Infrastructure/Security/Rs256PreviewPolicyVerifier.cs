@@ -79,8 +79,6 @@ public sealed class Rs256PreviewPolicyVerifier : ISignedConfigurationVerifier
         result = 0;
         return value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.Number && item.TryGetInt64(out result);
     }
-    private static bool IsNull(JsonElement value, string name)
-        => value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.Null;
     /// <summary>
     /// A non-object fails, and All stops at the first repeated name under ordinal comparison.
     /// </summary>
